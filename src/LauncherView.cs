@@ -393,7 +393,7 @@ namespace Fenvafen.Launcher
 
             // Hidden rather than collapsed, so the layout keeps its place.
             line.Visibility = state.Mode != Mode.Error && state.Mode != Mode.Offline ? Visibility.Visible : Visibility.Hidden;
-            bool busy = state.Mode == Mode.Working || state.Mode == Mode.Idle || state.Mode == Mode.Starting || state.Mode == Mode.Paused;
+            bool busy = state.Mode == Mode.Working || state.Mode == Mode.Checking || state.Mode == Mode.Starting || state.Mode == Mode.Paused;
             bool known = state.Mode == Mode.Paused || state.Mode == Mode.Working;
             // A fraction is passed only when progress is known; -1 means an indefinite line.
             line.Set(busy, known ? state.Fraction : -1);

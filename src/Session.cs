@@ -91,7 +91,7 @@ namespace Fenvafen.Launcher
                     if (cached != null && Updater.Installed(cached))
                     {
                         Release = cached; Plan = null;
-                        return error.Problem == Problem.Unreachable ? Outcome.Offline : Outcome.Untrusted;
+                        return error.Problem == Problem.Unreachable ? Outcome.OfflineReady : Outcome.Untrusted;
                     }
                     Release = null; Plan = null;
                     return Outcome.Failed;
@@ -110,7 +110,7 @@ namespace Fenvafen.Launcher
                 }
                 // Something is missing. With a cached release this counts as an update, otherwise
                 // as a first install.
-                return EverInstalled ? Outcome.Update : Outcome.Install;
+                return EverInstalled ? Outcome.NeedUpdate : Outcome.NeedInstall;
             }
             catch (LauncherException error) { Failure = error; }
             catch (Exception error)

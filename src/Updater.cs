@@ -40,7 +40,7 @@ namespace Fenvafen.Launcher
         public Release FetchRelease()
         {
             byte[] raw;
-            try { raw = Http.Fetch(baseUrl + "/client/windows/release.json", 32L << 20, 12000); }
+            try { raw = Http.Fetch(baseUrl + "/client/windows/release.json", 32 << 20, 12000); }
             catch (Exception error)
             { Log.Warn("release: no answer from " + baseUrl + " - " + error.Message);
               throw new LauncherException(Problem.Unreachable, error, error.Message); }
