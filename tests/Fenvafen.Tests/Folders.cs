@@ -15,6 +15,7 @@ namespace Fenvafen.Tests
     {
         // The test build's own folder (not the shadow copy the runner loads it from).
         public static readonly string Built = Path.GetDirectoryName(new Uri(typeof(Installation).Assembly.CodeBase).LocalPath);
+        public static readonly string Repo = Path.GetFullPath(Path.Combine(Built, "..", "..", "..", "..", ".."));
         public readonly string Dir;
         public readonly Dictionary<string, string> Environment = new Dictionary<string, string>();
 
@@ -27,7 +28,7 @@ namespace Fenvafen.Tests
             foreach (string dll in Directory.GetFiles(Built, "*.dll"))
                 if (Path.GetFileName(dll).StartsWith("BouncyCastle")) File.Copy(dll, Path.Combine(Dir, Path.GetFileName(dll)));
             // The WPF stand-ins are built beside the launcher's own output.
-            string launcherOutput = Path.Combine(Built, "..", "..", "..", "..", "..", "src", "bin", new DirectoryInfo(Path.Combine(Built, "..")).Name, "net48");
+            string launcherOutput = Path.Combine(Repo, "src", "bin", new DirectoryInfo(Path.Combine(Built, "..")).Name, "net48");
             foreach (string dll in Directory.GetFiles(launcherOutput, "Presentation*.dll")) File.Copy(dll, Path.Combine(Dir, Path.GetFileName(dll)));
         }
 
@@ -98,6 +99,16 @@ namespace Fenvafen.Tests
         }
 
         public string Put(string relative, string text) { return Put(relative, Encoding.UTF8.GetBytes(text)); }
+
+        // The README's sample release (stubs/sample), with the stand-in game as its game.exe.
+        public Served Sample()
+        {
+            string sample = Path.Combine(Installation.Repo, "stubs", "sample");
+            foreach (string file in Directory.GetFiles(sample, "*", SearchOption.AllDirectories))
+                Put(file.Substring(sample.Length + 1), File.ReadAllBytes(file));
+            Put("versions/1/game.exe", File.ReadAllBytes(Path.Combine(Installation.Built, "game.exe")));
+            return this;
+        }
 
         public void Dispose()
         {
