@@ -160,8 +160,9 @@ namespace Fenvafen.Launcher
             {
                 string source = Path.Combine(Paths.ExeDir, companion);
                 // Companions are overwritten in place rather than renamed. Only those present
-                // beside this launcher go along.
-                if (File.Exists(source)) { Write(source, Path.Combine(Paths.Root, companion)); }
+                // beside this launcher go along, and one already in its place stays as it is.
+                string target = Path.Combine(Paths.Root, companion);
+                if (File.Exists(source) && !Paths.Same(source, target)) { Write(source, target); }
             }
         }
 
