@@ -1171,6 +1171,11 @@ namespace Fenvafen.Launcher
                 }
                 if (breakSeen && line.Length > 0)
                 {
+                    // The space and the character after it must both fit within the limit.
+                    if (line.Length + 2 > limit)
+                    {
+                        break;
+                    }
                     line.Append(' ');
                 }
                 breakSeen = false;

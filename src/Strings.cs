@@ -322,9 +322,10 @@ namespace Fenvafen.Launcher
 
         public static string Size(long bytes)
         {
-            // The switch to GB comes at 1000 MiB, not 1024 MiB, so a four-digit "1000 MB" never
-            // appears. For example, 1,048,576,000 bytes reads "0.98 GB".
-            if (bytes >= 1000L * 1024L * 1024L)
+            // The switch to GB comes at 999.5 MiB, where whole MB would round up to 1000, not at
+            // 1024 MiB, so a four-digit "1000 MB" never appears. For example, 1,048,576,000 bytes
+            // reads "0.98 GB".
+            if (bytes >= 1999L * 512L * 1024L)
                 return String.Format(Culture, "{0:0.00} GB", bytes / (1024.0 * 1024.0 * 1024.0));
             // From 100 MiB up, MB are shown without decimals, keeping the text at three digits.
             // For example, 13,107,200 bytes reads "12.5 MB" (German "12,5 MB"), and 157,286,400
