@@ -19,9 +19,9 @@ namespace Fenvafen.Tests
         public readonly string Dir;
         public readonly Dictionary<string, string> Environment = new Dictionary<string, string>();
 
-        public Installation(string exe = "Fenvafen.exe")
+        public Installation(string exe = "Fenvafen.exe", string folder = "content.test")
         {
-            Dir = Path.Combine(Path.GetTempPath(), "fenvafen-" + Guid.NewGuid().ToString("N").Substring(0, 8), "content.test");
+            Dir = Path.Combine(Path.GetTempPath(), "fenvafen-" + Guid.NewGuid().ToString("N").Substring(0, 8), folder);
             Directory.CreateDirectory(Dir);
             Exe = Path.Combine(Dir, exe);
             File.Copy(Path.Combine(Built, "Fenvafen.exe"), Exe);
@@ -50,7 +50,9 @@ namespace Fenvafen.Tests
             ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Exe + "\" --headless " + action + " --report \"" + report + "\" " + string.Join(" ", more))
             {
                 UseShellExecute = false,
-                WorkingDirectory = Dir,
+                // Mono starts nothing in a folder whose name holds a backslash; the launcher
+                // finds its installation by its own path, not by this one.
+                WorkingDirectory = Path.GetDirectoryName(Dir),
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
             };

@@ -78,6 +78,13 @@ namespace Fenvafen.Tests
         }
 
         [Fact]
+        public void TheHandOverReadsTheBuiltLaunchersVersion()
+        {
+            // This process's folder is not a test build's, and neither is the launcher's version.
+            Assert.Equal(BuildInfo.Version, SelfInstall.VersionOf(Path.Combine(Installation.Built, "Fenvafen.exe")));
+        }
+
+        [Fact]
         public void ANewerLauncherIsPutInPlaceAndStartedOnce()
         {
             using (Served served = new Served().Sample())
@@ -104,23 +111,30 @@ namespace Fenvafen.Tests
         }
 
         [Fact]
-        public void UninstallHereIsRefusedWithItsReasonAndRemovesNothing()
+        public void UninstallRemovesTheInstallationAndKeepsUserdataOnlyWhenAsked()
         {
+            foreach (bool keep in new[] { true, false })
             using (Served served = new Served().Sample())
-            using (Installation install = new Installation())
+            // One folder named x\y\content.test: RootProblem counts its backslashes as folders.
+            using (Installation install = WithShell(new Installation(folder: "x\\y\\content.test")))
             {
                 install.PointAt(served);
-                install.Run("install");
-                foreach (string keep in new[] { "", "--keep-userdata" })
-                {
-                    int code;
-                    Dictionary<string, object> report = install.Run("uninstall", out code, keep);
-                    Assert.Equal(2, code);
-                    Assert.Equal("Refused", Json.Str(report, "result", null));
-                    Assert.Equal(Uninstaller.RootProblem(install.Dir), Json.Str(report, "detail", null));
-                    Assert.Empty(Json.Arr(Json.Get(report, "removed")));
-                    Assert.True(File.Exists(install["game/game.exe"]) && File.Exists(install["launcher/install.json"]));
-                }
+                Dictionary<string, object> shell = Json.Obj(Json.Get(install.Run("install"), "shell"));
+                string registry = Path.Combine(install.Environment["HOME"], ".mono", "registry");
+                Directory.CreateDirectory(install["game/userdata"]);
+                File.WriteAllText(install["game/userdata/saved.txt"], "mine");
+                int code;
+                Dictionary<string, object> report = install.Run("uninstall", out code, keep ? "--keep-userdata" : "");
+                Assert.Equal(0, code);
+                Assert.Equal("Done", Json.Str(report, "result", null));
+                Assert.True(Json.Bool(report, "exe_left", false));
+                foreach (string gone in new[] { "game/game.exe", "game/data/config.txt", "update-url.txt", "api-url.txt",
+                    Json.Str(shell, "start_menu", null), Json.Str(shell, "desktop", null) })
+                    Assert.False(File.Exists(install[gone]), gone);
+                Assert.False(Directory.Exists(install["game/pack"]) || Directory.Exists(install["launcher"]));
+                Assert.Empty(Directory.GetFiles(registry, "values.xml", SearchOption.AllDirectories));
+                Assert.Equal(keep, File.Exists(install["game/userdata/saved.txt"]));
+                Assert.Equal(keep, Directory.Exists(install["game"]));
             }
         }
 
