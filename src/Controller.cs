@@ -205,6 +205,10 @@ namespace Fenvafen.Launcher
                     catch (Exception e)
                     {
                         Log.Error("the new launcher did not start", e);
+                        // The window stays and shows the error, so the player is not left with no
+                        // launcher.
+                        Fail(new LauncherException(Problem.Unknown, e));
+                        return;
                     }
                     // Set before closing so the Closing handler and pending results do no more
                     // work.

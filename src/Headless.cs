@@ -211,6 +211,7 @@ namespace Fenvafen.Launcher
             report.Remove("problem");
             report.Remove("title");
             report.Remove("detail");
+            report.Remove("details");
             if (session.Failure != null)
             {
                 report["problem"] = session.Failure.Problem.ToString();

@@ -307,6 +307,7 @@ namespace Fenvafen.Launcher
             {
                 // Only records the choice; nothing asks for the shortcut here.
                 settings.DesktopShortcut = on;
+                desktopCheck.On = on;
                 if (SettingsChanged != null) SettingsChanged();
             };
             installRow = new Grid { Width = ColumnWidth, Visibility = Visibility.Collapsed };
@@ -1114,6 +1115,7 @@ namespace Fenvafen.Launcher
             desktopCheck.Changed += on =>
             {
                 settings.DesktopShortcut = on;
+                installCheck.On = on;
                 if (SettingsChanged != null) SettingsChanged();
                 if (DesktopShortcutAsked != null) DesktopShortcutAsked(on);
             };

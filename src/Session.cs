@@ -143,7 +143,8 @@ namespace Fenvafen.Launcher
         {
             var args = new List<string>(arguments);
             // The flag goes last, followed by the version the plan offered, and appears once.
-            args.RemoveAll(a => a == "--updated");
+            int at = args.IndexOf("--updated");
+            if (at >= 0) args.RemoveRange(at, Math.Min(2, args.Count - at));
             args.Add("--updated");
             args.Add(Plan.Launcher.Version.ToString());
             var info = new ProcessStartInfo(Paths.ExePath)

@@ -113,9 +113,9 @@ internal class Clickable : Border
         if (pressed)
         {
             pressed = false;
-            // The pointer position is read before capture is released, since releasing capture can
-            // change what IsMouseOver reports; a release outside the control cancels the click.
-            bool mouseOver = base.IsMouseOver;
+            // Under capture IsMouseOver stays true wherever the pointer is, so the release point
+            // is tested against the control's own bounds; a release outside it cancels the click.
+            bool mouseOver = new Rect(base.RenderSize).Contains(e.GetPosition(this));
             ReleaseMouseCapture();
             Press(on: false);
             if (mouseOver)
@@ -227,7 +227,7 @@ internal sealed class PrimaryButton : Clickable
         Motion.To(face, UIElement.OpacityProperty, canPress ? 1.0 : 0.0, 180);
         Motion.To(shine, UIElement.OpacityProperty, canPress ? 1.0 : 0.0, 180);
         Motion.To(plate, UIElement.OpacityProperty, canPress ? 0.0 : 1.0, 180);
-        Motion.To(glow, UIElement.OpacityProperty, canPress ? 0.42 : 0.0, 180);
+        Motion.To(glow, UIElement.OpacityProperty, canPress ? (base.IsMouseOver ? 0.78 : 0.42) : 0.0, 180);
     }
 
     protected override void Hover(bool on)

@@ -41,7 +41,7 @@ namespace Fenvafen.Launcher
 
             // Step 7 is reached only after the last picture, so any earlier close is recorded as a
             // failure with its step.
-            window.Closed += delegate { Finish(step >= 7, step >= 7 ? "done" : "closed at step " + step); };
+            window.Closed += delegate { Finish(step == 7, step == 7 ? "done" : "closed at step " + step); };
         }
 
         private void Note(string what)
@@ -171,8 +171,8 @@ namespace Fenvafen.Launcher
                     // Switches to whichever of English and German is not current, so the change
                     // always shows.
                     Press(window.View, "LanguageChosen", Strings.Language == "en" ? "de" : "en");
-                    // 61 sits between 6 and 7 so the end check step >= 7 is met only after the
-                    // language picture.
+                    // 61 comes between 6 and 7; the end check asks for 7 itself, so it is met only
+                    // after the language picture.
                     step = 61;
                     break;
 

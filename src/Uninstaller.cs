@@ -324,10 +324,6 @@ namespace Fenvafen.Launcher
                     Paths.DeleteTree(inner.FullName);
                 }
 
-                step = "launcher";
-                Paths.DeleteTree(Paths.Launcher);
-                result.Removed.Add("launcher");
-
                 foreach (string name in Paths.Companions)
                 {
                     // step is set before each deletion so a failure reports which item stopped the
@@ -341,6 +337,12 @@ namespace Fenvafen.Launcher
                     step = "Fenvafen.exe" + spare;
                     Remove(Paths.InstalledExe + spare, result);
                 }
+
+                // The launcher folder with its install marker goes after the files beside it, so a
+                // run stopped by one of them can be repeated.
+                step = "launcher";
+                Paths.DeleteTree(Paths.Launcher);
+                result.Removed.Add("launcher");
 
                 // The running copy cannot delete itself while it runs: it is left to SelfDelete.
                 step = "Fenvafen.exe";
