@@ -13,8 +13,6 @@ namespace Fenvafen.Launcher
     // success.
     internal static class Headless
     {
-        private const long Build = 451432;
-
         /// <summary>
         /// Exit codes: 0 done, 2 failed or refused, 3 crashed, 5 the hand-over started nothing.
         /// Relaunch and install-self return the child's code.
@@ -24,7 +22,7 @@ namespace Fenvafen.Launcher
             Dictionary<string, object> report = new Dictionary<string, object>
             {
                 { "action", action },
-                { "launcher", Build },
+                { "launcher", BuildInfo.Version },
                 { "test", BuildInfo.Test },
             };
             int code = 1;
@@ -129,7 +127,7 @@ namespace Fenvafen.Launcher
 
                 Session session = new Session();
                 report["base"] = session.BaseUrl;
-                Log.Info("headless " + action + " (launcher " + Build + ", " + session.BaseUrl + ", " + Paths.Root + ")");
+                Log.Info("headless " + action + " (launcher " + BuildInfo.Version + ", " + session.BaseUrl + ", " + Paths.Root + ")");
 
                 // Only "verify" asks for the full file check.
                 Outcome checkedOutcome = session.Check(action == "verify");

@@ -1133,8 +1133,8 @@ namespace Fenvafen.Launcher
             done.Click += () => CloseOverlays();
             DockPanel.SetDock(done, Dock.Right);
             foot.Children.Add(done);
-            string version = Strings.T("set.version", 451432);
-            var word = Words(version + "   ·   2026-11-10 12:52" + (BuildInfo.Test ? "   ·   " + Strings.T("test.badge") : ""), 12, Theme.Muted);
+            string version = Strings.T("set.version", BuildInfo.Version);
+            var word = Words(version + "   ·   " + BuildInfo.Built + (BuildInfo.Test ? "   ·   " + Strings.T("test.badge") : ""), 12, Theme.Muted);
             word.VerticalAlignment = VerticalAlignment.Center;
             foot.Children.Add(word);
             body.Children.Add(foot);

@@ -397,7 +397,7 @@ namespace Fenvafen.Launcher
             {
                 System.Text.StringBuilder text = new System.Text.StringBuilder();
                 text.Append("=== Windows launcher ===\nlauncher ")
-                    .Append(451432.ToString(System.Globalization.CultureInfo.InvariantCulture))
+                    .Append(BuildInfo.Version.ToString(System.Globalization.CultureInfo.InvariantCulture))
                     .Append(", Windows ").Append(Environment.OSVersion.Version)
                     .Append(Environment.Is64BitOperatingSystem ? " 64-bit" : " 32-bit");
                 long started = MarkerNumber(marker, "started");
@@ -592,7 +592,7 @@ namespace Fenvafen.Launcher
                 request.KeepAlive = false;
                 request.Headers.Add("X-Reason", reason);
                 request.Headers.Add("X-Device", Device());
-                request.Headers.Add("X-Build", "win-" + 451432.ToString(
+                request.Headers.Add("X-Build", "win-" + BuildInfo.Version.ToString(
                     System.Globalization.CultureInfo.InvariantCulture));
                 using (System.IO.Stream stream = request.GetRequestStream())
                 {
@@ -637,7 +637,7 @@ namespace Fenvafen.Launcher
 
         static Http()
         {
-            UserAgent = "Fenvafen-Launcher/" + 451432
+            UserAgent = "Fenvafen-Launcher/" + BuildInfo.Version
                         + " (Windows)";
             System.Net.ServicePointManager.DefaultConnectionLimit = 8;
             System.Net.ServicePointManager.Expect100Continue = false;

@@ -16,7 +16,7 @@ namespace Fenvafen.Launcher
         /// </summary>
         public sealed class Outcome
         {
-            public long Mine = 451432;
+            public long Mine = BuildInfo.Version;
             public long Installed = -1;        // -1 no, 0 not read, version otherwise
             public bool Copied;                // the installed launcher was older
             public bool Started;

@@ -47,7 +47,7 @@ namespace Fenvafen.Launcher
             if (Plan.Launcher.Version == updatedTo)
             {
                 Log.Warn("launcher update: version " + updatedTo + " was installed but this program is version "
-                         + 451432);
+                         + BuildInfo.Version);
                 return false;
             }
             return true;

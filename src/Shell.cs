@@ -170,9 +170,9 @@ namespace Fenvafen.Launcher
                 key.SetValue("InstallLocation", Paths.Root);
                 key.SetValue("Publisher", AppName);
                 key.SetValue("URLInfoAbout", "https://www.game-host.example");
-                // The release's Published text when it has one, otherwise the same number
-                // SelfInstall.Outcome.Mine holds.
-                key.SetValue("DisplayVersion", release != null && release.Published.Length > 0 ? release.Published : 451432.ToString());
+                // The release's Published text when it has one, otherwise the launcher's own
+                // version.
+                key.SetValue("DisplayVersion", release != null && release.Published.Length > 0 ? release.Published : BuildInfo.Version.ToString());
                 // Hides the modify and repair actions, leaving only uninstall.
                 key.SetValue("NoModify", 1, RegistryValueKind.DWord);
                 key.SetValue("NoRepair", 1, RegistryValueKind.DWord);

@@ -66,7 +66,7 @@ namespace Fenvafen.Launcher
         {
             Plan plan = new Plan();
             plan.Fresh = !Directory.Exists(Paths.Game) || !File.Exists(Path.Combine(Paths.Game, release.RunExe));
-            if (release.Launcher != null && release.Launcher.Version > 451432L) plan.Launcher = release.Launcher;
+            if (release.Launcher != null && release.Launcher.Version > BuildInfo.Version) plan.Launcher = release.Launcher;
 
             if (deep)
             {
@@ -388,7 +388,7 @@ namespace Fenvafen.Launcher
             if (fresh && !File.Exists(Paths.InstallMarker))
                 File.WriteAllText(Paths.InstallMarker, Json.Write(new Dictionary<string, object>
                 {
-                    { "created", DateTime.UtcNow.ToString("o") }, { "launcher", 451432L },
+                    { "created", DateTime.UtcNow.ToString("o") }, { "launcher", BuildInfo.Version },
                 }));
 
             long unpacked = 0;
@@ -771,7 +771,7 @@ namespace Fenvafen.Launcher
                 Dictionary<string, object> options = new Dictionary<string, object>
                 {
                     { "language", settings.Language }, { "window", window }, { "ui_scale", settings.UiScale },
-                    { "launcher", 451432L }, { "release", release.Published },
+                    { "launcher", BuildInfo.Version }, { "release", release.Published },
                 };
                 if (release.Servers != null) options["servers"] = release.Servers;
                 string target = Path.Combine(Paths.UserData, "launcher.json");
