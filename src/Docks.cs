@@ -76,7 +76,7 @@ namespace Fenvafen.Launcher
             if (canPause)
             {
                 state.Side = Strings.T("btn.pause");
-                state.SideIcon = "M9,6.5 L9,17.5 M15,6.5 L15,17.5";
+                state.SideIcon = Icons.Pause;
             }
             return state;
         }
@@ -118,7 +118,7 @@ namespace Fenvafen.Launcher
                 Button = Strings.T("btn.play"),
                 CanPress = true,
                 Side = Strings.T("btn.retry"),
-                SideIcon = "M19.5,12 A7.5,7.5 0 1 1 16.8,6.2 M17,2.8 L17,6.6 L13.2,6.6",
+                SideIcon = Icons.Retry,
             };
         }
 

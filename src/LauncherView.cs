@@ -229,10 +229,10 @@ namespace Fenvafen.Launcher
             var gear = new IconButton(Icons.Gear, 19, Theme.Alpha(Colors.White, 0.13), Theme.GoldLight, false, 34) { Margin = new Thickness(10, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
             gear.Click += () => OpenSettings(true);
             bar.Children.Add(gear);
-            var minimize = new IconButton("M6.5,12.5 L17.5,12.5", 18, Theme.Alpha(Colors.White, 0.13), Colors.White, false, 34) { VerticalAlignment = VerticalAlignment.Center };
+            var minimize = new IconButton(Icons.Minimize, 18, Theme.Alpha(Colors.White, 0.13), Colors.White, false, 34) { VerticalAlignment = VerticalAlignment.Center };
             minimize.Click += () => { if (Minimize != null) Minimize(); };
             bar.Children.Add(minimize);
-            var close = new IconButton("M6.5,6.5 L17.5,17.5 M17.5,6.5 L6.5,17.5", 18, Theme.Rgb(0xA83424), Colors.White, false, 34) { VerticalAlignment = VerticalAlignment.Center };
+            var close = new IconButton(Icons.Close, 18, Theme.Rgb(0xA83424), Colors.White, false, 34) { VerticalAlignment = VerticalAlignment.Center };
             close.Click += () => { if (CloseAsked != null) CloseAsked(); };
             bar.Children.Add(close);
             Canvas.SetRight(bar, 12);
@@ -290,7 +290,7 @@ namespace Fenvafen.Launcher
             footerText = Words(footer, 11.5, Theme.Alpha(Theme.Muted, 0.85));
             Place(footerText, Left, 623);
 
-            side = new GhostButton("M9,6.5 L9,17.5 M15,6.5 L15,17.5", "", 30, 12.5, false);
+            side = new GhostButton(Icons.Pause, "", 30, 12.5, false);
             side.Visibility = Visibility.Collapsed;
             side.Click += () => { if (Side != null) Side(); };
             Canvas.SetRight(side, 416);
@@ -345,14 +345,14 @@ namespace Fenvafen.Launcher
                 BorderThickness = new Thickness(1),
             };
             var row = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-            var globe = Theme.Icon("M12,3 A9,9 0 1 0 12,21 A9,9 0 1 0 12,3 Z M3.3,12 L20.7,12 M12,3 C8.6,6.4 8.6,17.6 12,21 M12,3 C15.4,6.4 15.4,17.6 12,21", 15, Theme.Brush(Theme.Gold, 0.95), false, 1.5);
+            var globe = Theme.Icon(Icons.Globe, 15, Theme.Brush(Theme.Gold, 0.95), false, 1.5);
             globe.VerticalAlignment = VerticalAlignment.Center;
             row.Children.Add(globe);
             var name = Words(Strings.Names[Strings.IndexOf(Strings.Language)], 12.5, Theme.Parchment, true);
             name.Margin = new Thickness(7, 0, 3, 1);
             name.VerticalAlignment = VerticalAlignment.Center;
             row.Children.Add(name);
-            var chevron = Theme.Icon("M7.5,10 L12,14.5 L16.5,10", 15, Theme.Brush(Theme.Parchment, 0.7), false, 1.7);
+            var chevron = Theme.Icon(Icons.Chevron, 15, Theme.Brush(Theme.Parchment, 0.7), false, 1.7);
             chevron.VerticalAlignment = VerticalAlignment.Center;
             row.Children.Add(chevron);
             button.Child = row;
@@ -375,8 +375,8 @@ namespace Fenvafen.Launcher
             extraText.Visibility = string.IsNullOrEmpty(state.Extra) ? Visibility.Collapsed : Visibility.Visible;
             titleIcon.Children.Clear();
             string glyph =
-                state.Mode == Mode.Ready ? "M5.5,12.5 L10,17 L18.5,7.5"
-                : state.Mode == Mode.Error || state.Mode == Mode.Offline ? "M12,4 L21,19.5 L3,19.5 Z M12,10 L12,14.5 M12,17.2 L12,17.3"
+                state.Mode == Mode.Ready ? Icons.Check
+                : state.Mode == Mode.Error || state.Mode == Mode.Offline ? Icons.Warning
                 : null;
             titleIcon.Visibility = glyph == null ? Visibility.Collapsed : Visibility.Visible;
             if (glyph != null)
@@ -580,12 +580,12 @@ namespace Fenvafen.Launcher
                     bottom = Theme.Rgb(0x211A40);
                     break;
                 case "gold":
-                    icon = "M5,8 A7,3 0 1 0 19,8 A7,3 0 1 0 5,8 Z M5,8 L5,12 A7,3 0 0 0 19,12 L19,8 M5,12 L5,16 A7,3 0 0 0 19,16 L19,12";
+                    icon = Icons.Gold;
                     top = Theme.Rgb(0x6B4E17);
                     bottom = Theme.Rgb(0x2E2009);
                     break;
                 case "item":
-                    icon = "M7,4.5 L17,4.5 L21,9.5 L12,20 L3,9.5 Z M3,9.5 L21,9.5 M9.5,9.5 L12,20 L14.5,9.5 M7,4.5 L9.5,9.5 L12,4.5 L14.5,9.5 L17,4.5";
+                    icon = Icons.Item;
                     top = Theme.Rgb(0x22594A);
                     bottom = Theme.Rgb(0x0F2A22);
                     break;
@@ -595,19 +595,19 @@ namespace Fenvafen.Launcher
                     bottom = Theme.Rgb(0x0E2830);
                     break;
                 case "moon":
-                    icon = "M16.2,3.6 A9,9 0 1 0 20.4,15.2 A7.2,7.2 0 0 1 16.2,3.6 Z";
+                    icon = Icons.Moon;
                     filled = true;
                     top = Theme.Rgb(0x34497A);
                     bottom = Theme.Rgb(0x151F3B);
                     ink = Theme.Rgb(0xECE8D8);
                     break;
                 case "coin":
-                    icon = "M12,3 A9,9 0 1 0 12,21 A9,9 0 1 0 12,3 Z M12,7.5 L16,12 L12,16.5 L8,12 Z";
+                    icon = Icons.Coin;
                     top = Theme.Rgb(0x7C261B);
                     bottom = Theme.Rgb(0x35100B);
                     break;
                 case "frog":
-                    icon = "M6,9.6 C3.4,11 2.9,15.1 4.6,17.3 C6.4,19.6 9,20.2 12,20.2 C15,20.2 17.6,19.6 19.4,17.3 C21.1,15.1 20.6,11 18,9.6 M10,9.6 Q12,10.4 14,9.6 M5.2,7.6 A2.8,2.8 0 1 0 10.8,7.6 A2.8,2.8 0 1 0 5.2,7.6 Z M13.2,7.6 A2.8,2.8 0 1 0 18.8,7.6 A2.8,2.8 0 1 0 13.2,7.6 Z M8,7.6 L8,7.7 M16,7.6 L16,7.7 M8.6,14.4 Q12,17 15.4,14.4";
+                    icon = Icons.Frog;
                     top = Theme.Rgb(0x66631C);
                     bottom = Theme.Rgb(0x2A2909);
                     break;
@@ -804,7 +804,7 @@ namespace Fenvafen.Launcher
                 var word = new TrackedText(Strings.Upper(Strings.T("news.more")), Theme.Text, 12, FontWeights.Bold, Theme.Gold, 1.4);
                 word.VerticalAlignment = VerticalAlignment.Center;
                 open.Children.Add(word);
-                var arrow = Theme.Icon("M5,12 L19,12 M13.5,6.5 L19,12 L13.5,17.5", 16, word.Fill, false, 1.9);
+                var arrow = Theme.Icon(Icons.Arrow, 16, word.Fill, false, 1.9);
                 arrow.Margin = new Thickness(8, 0, 0, 0);
                 arrow.VerticalAlignment = VerticalAlignment.Center;
                 var slide = new TranslateTransform();
@@ -925,7 +925,7 @@ namespace Fenvafen.Launcher
                 var row = new DockPanel { LastChildFill = true };
                 if (current)
                 {
-                    var tick = Theme.Icon("M5.5,12.5 L10,17 L18.5,7.5", 15, Theme.Brush(Theme.Gold), false, 2.1);
+                    var tick = Theme.Icon(Icons.Check, 15, Theme.Brush(Theme.Gold), false, 2.1);
                     tick.VerticalAlignment = VerticalAlignment.Center;
                     DockPanel.SetDock(tick, Dock.Right);
                     row.Children.Add(tick);
@@ -1004,7 +1004,7 @@ namespace Fenvafen.Launcher
 
             var head = new DockPanel { LastChildFill = false, Margin = new Thickness(0, 0, -10, 12) };
             head.Children.Add(new TrackedText(Strings.Upper(Strings.T("set.title")), Theme.Title, 19, FontWeights.Bold, Theme.Gold, 2.6) { VerticalAlignment = VerticalAlignment.Center });
-            var close = new IconButton("M6.5,6.5 L17.5,17.5 M17.5,6.5 L6.5,17.5", 17, Theme.Alpha(Colors.White, 0.12), Colors.White, false, 34);
+            var close = new IconButton(Icons.Close, 17, Theme.Alpha(Colors.White, 0.12), Colors.White, false, 34);
             close.Click += () => CloseOverlays();
             DockPanel.SetDock(close, Dock.Right);
             head.Children.Add(close);
@@ -1090,12 +1090,12 @@ namespace Fenvafen.Launcher
             body.Children.Add(fileLabel);
             var files = new StackPanel { Orientation = Orientation.Horizontal };
             verifyButton = new GhostButton(
-                "M12,3 L19,6 L19,11.5 C19,16 16,19.5 12,21 C8,19.5 5,16 5,11.5 L5,6 Z M9,12 L11.3,14.3 L15.2,10",
+                Icons.Shield,
                 Strings.T("set.verify"), 38, 13.5, false);
             verifyButton.Click += () => { CloseOverlays(); if (VerifyAsked != null) VerifyAsked(); };
             files.Children.Add(verifyButton);
             var folder = new GhostButton(
-                "M3.5,7 L3.5,18 A1.5,1.5 0 0 0 5,19.5 L19,19.5 A1.5,1.5 0 0 0 20.5,18 L20.5,9.5 A1.5,1.5 0 0 0 19,8 L12,8 L10,5.5 L5,5.5 A1.5,1.5 0 0 0 3.5,7 Z",
+                Icons.Folder,
                 Strings.T("set.folder"), 38, 13.5, false);
             folder.Margin = new Thickness(10, 0, 0, 0);
             folder.Click += () => { if (FolderAsked != null) FolderAsked(); };

@@ -498,7 +498,7 @@ internal sealed class Check : Clickable
             BorderBrush = edge,
             BorderThickness = new Thickness(1.0)
         });
-        tick = Theme.Icon("M5.5,12.5 L10,17 L18.5,7.5", 13.0, Theme.Brush(Theme.Rgb(2759176)), filled: false, 2.6);
+        tick = Theme.Icon(Icons.Check, 13.0, Theme.Brush(Theme.Rgb(2759176)), filled: false, 2.6);
         tick.HorizontalAlignment = HorizontalAlignment.Center;
         tick.VerticalAlignment = VerticalAlignment.Center;
         grid.Children.Add(tick);

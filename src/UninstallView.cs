@@ -127,11 +127,11 @@ namespace Fenvafen.Launcher
             plate.Children.Add(buttons);
 
             // Close button in the corner.
-            var walk = new IconButton("M6.5,6.5 L17.5,17.5 M17.5,6.5 L6.5,17.5", 17, Theme.Rgb(0xA83424),
+            var close = new IconButton(Icons.Close, 17, Theme.Rgb(0xA83424),
                 Colors.White, false, 34)
             { HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, 10, 10, 0) };
-            walk.Click += () => { if (CloseAsked != null) CloseAsked(); };
-            plate.Children.Add(walk);
+            close.Click += () => { if (CloseAsked != null) CloseAsked(); };
+            plate.Children.Add(close);
 
             plate.Children.Add(new Border
             {
