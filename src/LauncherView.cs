@@ -15,7 +15,7 @@ namespace Fenvafen.Launcher
 {
     internal sealed class LauncherView : Grid
     {
-        private const double W = 1100, H = 660;
+        private const double W = Theme.Width, H = Theme.Height;
         private const double ColumnLeft = 724, ColumnWidth = 340, Left = 48;
 
         // The three pictures rotate so the launcher doesn't stand still while a
@@ -66,8 +66,8 @@ namespace Fenvafen.Launcher
         {
             this.settings = settings;
             // The 30 margin on each side is the room the shadow fades into.
-            Width = W + 60;
-            Height = H + 60;
+            Width = W + 2 * Theme.Shadow;
+            Height = H + 2 * Theme.Shadow;
             UseLayoutRounding = true;
             SnapsToDevicePixels = true;
             TextOptions.SetTextFormattingMode(this, TextFormattingMode.Ideal);
@@ -77,8 +77,8 @@ namespace Fenvafen.Launcher
             // ours to put one under. The margin is the room it fades into.
             Children.Add(new Border
             {
-                Margin = new Thickness(30),
-                CornerRadius = new CornerRadius(14),
+                Margin = new Thickness(Theme.Shadow),
+                CornerRadius = new CornerRadius(Theme.Radius),
                 Background = Brushes.Black,
                 IsHitTestVisible = false,
                 Effect = new DropShadowEffect
@@ -89,11 +89,11 @@ namespace Fenvafen.Launcher
                 },
             });
 
-            card.Margin = new Thickness(30);
+            card.Margin = new Thickness(Theme.Shadow);
             card.Width = W;
             card.Height = H;
             // Rounds the card's corners; the pictures and shades are cut to them.
-            card.Clip = new RectangleGeometry(new Rect(0, 0, W, H), 14, 14);
+            card.Clip = new RectangleGeometry(new Rect(0, 0, W, H), Theme.Radius, Theme.Radius);
             card.Background = Theme.Brush(Theme.InkDeep);
             Children.Add(card);
 
@@ -135,7 +135,7 @@ namespace Fenvafen.Launcher
             card.Children.Add(overlay);
             card.Children.Add(new Border
             {
-                CornerRadius = new CornerRadius(14),
+                CornerRadius = new CornerRadius(Theme.Radius),
                 BorderThickness = new Thickness(1),
                 IsHitTestVisible = false,
                 BorderBrush = Theme.Vertical(Theme.Alpha(Theme.Gold, 0.42), 0.0,
