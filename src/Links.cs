@@ -29,7 +29,7 @@ namespace Fenvafen.Launcher
         private static readonly object Gate = new object();
         // So a launcher that runs for years on a PC does not keep it forever: past this the file is
         // moved to `log.txt.1`, replacing the previous one (there is never more than two).
-        private const long Limit = (long)512 * 1024;
+        private const long Limit = 512 * 1024;
         /// <summary>
         /// Once set, every later write is dropped without touching the disk.
         /// </summary>
@@ -118,9 +118,9 @@ namespace Fenvafen.Launcher
     {
         // What the launcher carries along: the tail of the game's own log, the tail of each of the
         // side files, and the whole mark of the run.
-        public const int LogTail = (int)96 * 1024;
-        public const int SideTail = (int)16 * 1024;
-        public const int MaxBody = (int)200 * 1024;
+        public const int LogTail = 96 * 1024;
+        public const int SideTail = 16 * 1024;
+        public const int MaxBody = 200 * 1024;
         public const int SendTimeout = 8000;
         public const string Reason = "unclean";
         public const string RequestReason = "maploadfail";
@@ -241,10 +241,10 @@ namespace Fenvafen.Launcher
                 sender = thread;
                 thread.Start();
             }
-            catch (Exception text)
+            catch (Exception error)
             {
-                Outcome = "failed: " + text.Message;
-                Log.Warn("log of the run before: " + text.Message);
+                Outcome = "failed: " + error.Message;
+                Log.Warn("log of the run before: " + error.Message);
             }
         }
 
@@ -621,10 +621,10 @@ namespace Fenvafen.Launcher
                 Outcome = reason + ": sent, HTTP " + code;
                 Log.Info("log of the run before sent (" + body.Length + " bytes): HTTP " + code);
             }
-            catch (Exception text)
+            catch (Exception error)
             {
-                Outcome = reason + ": not sent (" + text.Message + ")";
-                Log.Warn("log of the run before not sent: " + text.Message);
+                Outcome = reason + ": not sent (" + error.Message + ")";
+                Log.Warn("log of the run before not sent: " + error.Message);
             }
         }
     }
@@ -1029,9 +1029,9 @@ namespace Fenvafen.Launcher
                 }
                 return data;
             }
-            catch (Exception text)
+            catch (Exception error)
             {
-                Log.Warn("pane: no answer from " + apiBase + " - " + text.Message);
+                Log.Warn("pane: no answer from " + apiBase + " - " + error.Message);
                 return Kept(language);
             }
         }

@@ -135,11 +135,11 @@ namespace Fenvafen.Launcher
 
                 return null;
             }
-            catch (Exception x)
+            catch (Exception exception)
             {
                 // Any failure while checking is returned as the reason, so a path that cannot be
                 // checked is refused rather than accepted.
-                return x.Message;
+                return exception.Message;
             }
         }
 
