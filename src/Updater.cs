@@ -11,17 +11,17 @@ using System.Windows.Threading;
 
 namespace Fenvafen.Launcher
 {
-    // All updating (spec §12–§14): check, fetch, verify, place, clean.
+    // All updating: check, fetch, verify, place, clean.
     //
-    // The unit of placement is the file: the progress bars count files (§13.1)
+    // The unit of placement is the file: the progress bars count files
     // and bytes, the check is by size else by hash, and the final removal
     // leaves the folders the release owns alone — Game\pack, Game\mods and
     // Game\userdata are not searched; elsewhere only program files and the
-    // exact files an update before this one placed are removed (§12, §14.4).
+    // exact files an update before this one placed are removed.
     // The pack's chunks are shared between downloaders, the index is fetched
-    // after the last chunk, and a failure ends the work for all (§13.7, §13.9).
+    // after the last chunk, and a failure ends the work for all.
     // Modules are unpacked into place one at a time, each behind its own
-    // marker (§12.2, §14.5).
+    // marker.
     internal sealed class Updater
     {
         private const int Workers = 3;
@@ -51,7 +51,7 @@ namespace Fenvafen.Launcher
         }
 
         // The release the players already have is kept next to the game, so the
-        // update knows what to remove without asking the server (§14.4).
+        // update knows what to remove without asking the server.
         // Absent or unusable: null.
         public static Release Cached()
         {
@@ -153,7 +153,7 @@ namespace Fenvafen.Launcher
         }
 
         // Everything the release names is already there and confirmed by size:
-        // the player may start (spec §11.2). The check reads no hashes.
+        // the player may start. The check reads no hashes.
         public static bool Installed(Release release)
         {
             try
@@ -249,16 +249,16 @@ namespace Fenvafen.Launcher
                 HashSet<string> recorded = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (object item in files)
                 {
-                    List<object> pair = Json.Arr(item);
+                    List<object> entry = Json.Arr(item);
                     // Each recorded file is [path, size, hash]. Any other shape counts as a
                     // changed install.
-                    if (pair == null || pair.Count < 3) return false;
-                    string[] parts = Paths.SafeParts(pair[0] as string, false);
-                    if (parts == null || !(pair[1] is long)) return false;
+                    if (entry == null || entry.Count < 3) return false;
+                    string[] parts = Paths.SafeParts(entry[0] as string, false);
+                    if (parts == null || !(entry[1] is long)) return false;
                     string target = Paths.Under(folder, parts);
                     recorded.Add(target);
-                    if (!SizeIs(target, (long)pair[1])) return false;
-                    if (hashed && HashOf(target) != pair[2] as string) return false;
+                    if (!SizeIs(target, (long)entry[1])) return false;
+                    if (hashed && HashOf(target) != entry[2] as string) return false;
                 }
                 if (deep) // nothing else must be there: an added file is a changed install
                     foreach (string file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories))
@@ -269,7 +269,7 @@ namespace Fenvafen.Launcher
         }
 
         // Every game file the install once placed but the release no longer
-        // names (spec §14.4), plus chunks the release no longer names. HashSet
+        // names, plus chunks the release no longer names. HashSet
         // compare is case-insensitive: NTFS is.
         private static List<string> StaleFiles(Release release)
         {
@@ -306,7 +306,7 @@ namespace Fenvafen.Launcher
                 string path = file.FullName;
                 if (wanted.Contains(path)) continue;
                 if (path.EndsWith(".part", StringComparison.OrdinalIgnoreCase))
-                {   // a part of a file this release still names is kept for the resume (§13.4)
+                {   // a part of a file this release still names is kept for the resume
                     // Five is the length of ".part". The part is kept only while its whole file is
                     // still wanted.
                     path = path.Substring(0, path.Length - 5);
@@ -418,7 +418,7 @@ namespace Fenvafen.Launcher
             if (plan.Chunks.Count + plan.Entries.Count > 0) SyncPack(release, plan, step, total);
 
             // Placed last: from here on the progress already counts every file,
-            // so returning from here never sets those bars back (spec §13.9).
+            // so returning from here never sets those bars back.
             progress.Set(Stage.Finishing, total, total, "");
             // The stale list is built again from the disk as it is now, not taken from the plan
             // made at check time.
@@ -457,8 +457,8 @@ namespace Fenvafen.Launcher
             catch (Exception) { return -1; }
         }
 
-        // One download into target.part, verified, then moved into place
-        // (spec §13.3–§13.4). `halted` lets the pack's workers share one stop;
+        // One download into target.part, verified, then moved into place.
+        // `halted` lets the pack's workers share one stop;
         // `progress.Cancel` is always checked as well.
         private void DownloadVerified(string url, string target, string sha, long size, string label, Func<bool> halted)
         {
@@ -529,7 +529,7 @@ namespace Fenvafen.Launcher
 
         // Unpack one verified zip into Game\mods\<name>: marker out, old copy
         // out, new one in, marker last; until the marker is written the next
-        // check sees the module as absent (spec §12.2, §14.5).
+        // check sees the module as absent.
         private void SyncModule(Release.ModEntry mod)
         {
             string zip = Path.Combine(Paths.Cache, mod.Name + ".zip");
@@ -622,8 +622,8 @@ namespace Fenvafen.Launcher
             catch (Exception error) { throw new LauncherException(Problem.Write, error, "mods\\" + mod.Name); }
         }
 
-        // The pack's chunks shared among the downloaders, then the index
-        // (spec §13.3, §13.7): one failure ends the work for all, no new chunk
+        // The pack's chunks shared among the downloaders, then the index:
+        // one failure ends the work for all, no new chunk
         // is taken once one has failed, and the index is written only after the
         // last chunk has arrived — a load from it before would read an
         // unfinished pack.
@@ -687,7 +687,7 @@ namespace Fenvafen.Launcher
             // manifest.bin is written.
             Stop();
 
-            // manifest.bin last: a load that starts from it gets every chunk (§13.7)
+            // manifest.bin last: a load that starts from it gets every chunk
             foreach (Release.PackItem item in plan.Entries)
             {
                 DownloadVerified(url + item.Name, Path.Combine(Paths.Pack, item.Name), item.Sha, item.Size, item.Name, null);
@@ -701,7 +701,7 @@ namespace Fenvafen.Launcher
             return mine != null && mine.Problem == Problem.Cancelled;
         }
 
-        // The launcher's own update (spec §15): the published exe is downloaded
+        // The launcher's own update: the published exe is downloaded
         // and checked; putting it in place and starting it is the caller's.
         public string FetchLauncher(Release.LauncherEntry entry)
         {
@@ -718,8 +718,8 @@ namespace Fenvafen.Launcher
             return staged;
         }
 
-        // The running executable, renamed aside, the new one under its name
-        // (spec §15.2); the caller starts it and exits. Returns false when the
+        // The running executable, renamed aside, the new one under its name;
+        // the caller starts it and exits. Returns false when the
         // running program cannot be moved — the launch continues as before.
         public static bool SwapLauncher(string staged)
         {
