@@ -180,7 +180,7 @@ internal sealed class PrimaryButton : Clickable
         plate = new Border
         {
             CornerRadius = new CornerRadius(radius),
-            Background = Theme.Brush(Theme.Rgb(1840657), 0.86),
+            Background = Theme.Brush(Theme.Rgb(0x1C1611), 0.86),
             BorderBrush = Theme.Vertical(Theme.Alpha(Theme.Gold, 0.5), 0.0, Theme.Alpha(Theme.Gold, 0.18), 1.0),
             BorderThickness = new Thickness(1.0),
             Opacity = 0.0
@@ -189,7 +189,7 @@ internal sealed class PrimaryButton : Clickable
         face = new Border
         {
             CornerRadius = new CornerRadius(radius),
-            Background = (danger ? Theme.Vertical(Theme.Rgb(13193788), 0.0, Theme.Rgb(10630950), 0.46, Theme.Rgb(7217174), 1.0) : Theme.Vertical(Theme.Rgb(16509890), 0.0, Theme.Rgb(15387524), 0.46, Theme.Rgb(13211711), 1.0))
+            Background = (danger ? Theme.Vertical(Theme.Rgb(0xC9523C), 0.0, Theme.Rgb(0xA23726), 0.46, Theme.Rgb(0x6E2016), 1.0) : Theme.Vertical(Theme.Rgb(0xFBEBC2), 0.0, Theme.Rgb(0xEACB84), 0.46, Theme.Rgb(0xC9983F), 1.0))
         };
         grid.Children.Add(face);
         shine = new Border
@@ -197,7 +197,7 @@ internal sealed class PrimaryButton : Clickable
             CornerRadius = new CornerRadius(radius),
             BorderThickness = new Thickness(1.0),
             IsHitTestVisible = false,
-            BorderBrush = (danger ? Theme.Vertical(Theme.Alpha(Colors.White, 0.45), 0.0, Theme.Alpha(Colors.White, 0.1), 0.5, Theme.Alpha(Theme.Rgb(3017736), 0.65), 1.0) : Theme.Vertical(Theme.Alpha(Colors.White, 0.85), 0.0, Theme.Alpha(Colors.White, 0.1), 0.5, Theme.Alpha(Theme.Rgb(7031314), 0.65), 1.0))
+            BorderBrush = (danger ? Theme.Vertical(Theme.Alpha(Colors.White, 0.45), 0.0, Theme.Alpha(Colors.White, 0.1), 0.5, Theme.Alpha(Theme.Rgb(0x2E0C08), 0.65), 1.0) : Theme.Vertical(Theme.Alpha(Colors.White, 0.85), 0.0, Theme.Alpha(Colors.White, 0.1), 0.5, Theme.Alpha(Theme.Rgb(0x6B4A12), 0.65), 1.0))
         };
         grid.Children.Add(shine);
         wash = new Border
@@ -223,7 +223,7 @@ internal sealed class PrimaryButton : Clickable
         active = canPress;
         Enabled = canPress;
         // Letter spacing scales with size at 11 percent; a 20 font gets 2.2.
-        host.Show(new TrackedText(Strings.Upper(label), Theme.Title, fontSize, FontWeights.Bold, canPress ? (danger ? Theme.Rgb(16773596) : Theme.Rgb(2759176)) : Theme.Alpha(Theme.Gold, 0.78), fontSize * 0.11));
+        host.Show(new TrackedText(Strings.Upper(label), Theme.Title, fontSize, FontWeights.Bold, canPress ? (danger ? Theme.Rgb(0xFFF1DC) : Theme.Rgb(0x2A1A08)) : Theme.Alpha(Theme.Gold, 0.78), fontSize * 0.11));
         Motion.To(face, UIElement.OpacityProperty, canPress ? 1.0 : 0.0, 180);
         Motion.To(shine, UIElement.OpacityProperty, canPress ? 1.0 : 0.0, 180);
         Motion.To(plate, UIElement.OpacityProperty, canPress ? 0.0 : 1.0, 180);
@@ -498,7 +498,7 @@ internal sealed class Check : Clickable
             BorderBrush = edge,
             BorderThickness = new Thickness(1.0)
         });
-        tick = Theme.Icon(Icons.Check, 13.0, Theme.Brush(Theme.Rgb(2759176)), filled: false, 2.6);
+        tick = Theme.Icon(Icons.Check, 13.0, Theme.Brush(Theme.Rgb(0x2A1A08)), filled: false, 2.6);
         tick.HorizontalAlignment = HorizontalAlignment.Center;
         tick.VerticalAlignment = VerticalAlignment.Center;
         grid.Children.Add(tick);
@@ -732,9 +732,9 @@ internal sealed class ProgressLine : FrameworkElement
                     // The bright head sits one radius in from the fill's right end, so its dot
                     // stays inside the rounded cap.
                     Point center = new Point(filled - radius, radius);
-                    RadialGradientBrush radialGradientBrush = new RadialGradientBrush(Theme.Alpha(Theme.Rgb(16774096), 0.55), Theme.Alpha(Theme.Rgb(16774096), 0.0));
+                    RadialGradientBrush radialGradientBrush = new RadialGradientBrush(Theme.Alpha(Theme.Rgb(0xFFF3D0), 0.55), Theme.Alpha(Theme.Rgb(0xFFF3D0), 0.0));
                     context.DrawEllipse(radialGradientBrush, null, center, height * 2.2, height * 2.2);
-                    context.DrawEllipse(Theme.Brush(Theme.Rgb(16775396)), null, center, radius * 0.95, radius * 0.95);
+                    context.DrawEllipse(Theme.Brush(Theme.Rgb(0xFFF8E4)), null, center, radius * 0.95, radius * 0.95);
                 }
                 else
                 {
