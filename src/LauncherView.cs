@@ -239,14 +239,14 @@ namespace Fenvafen.Launcher
             Canvas.SetTop(bar, 13);
             ui.Children.Add(bar);
 
-            var word = new Image
+            var logo = new Image
             {
                 Source = Theme.Picture("logo.png"),
                 Width = 404,
                 IsHitTestVisible = false,
             };
-            RenderOptions.SetBitmapScalingMode(word, BitmapScalingMode.HighQuality);
-            Place(word, Left - 14, 64);
+            RenderOptions.SetBitmapScalingMode(logo, BitmapScalingMode.HighQuality);
+            Place(logo, Left - 14, 64);
 
             hero = new Clickable { Width = 560, Visibility = Visibility.Collapsed };
             Place(hero, Left, 292);
