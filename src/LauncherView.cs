@@ -65,7 +65,7 @@ namespace Fenvafen.Launcher
         public LauncherView(Settings settings)
         {
             this.settings = settings;
-            // The 30 margin on each side is the room the shadow fades into.
+            // Theme.Shadow on each side is the room the shadow fades into.
             Width = W + 2 * Theme.Shadow;
             Height = H + 2 * Theme.Shadow;
             UseLayoutRounding = true;
